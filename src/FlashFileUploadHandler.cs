@@ -43,6 +43,7 @@ namespace Flash {
 
                     string[] file_size = GetImageSize(physical_dir_path + unique_file_name);
                     if (file_size.Length != 2) {
+                        file_size = new string[2];
                         file_size[0] = "500";
                         file_size[1] = "400";
                     }
@@ -66,9 +67,13 @@ namespace Flash {
         private string[] GetImageSize(string pUrl) {
             string[] size = new string[2];
 
-            using (Bitmap objBitmap = new Bitmap(pUrl)) {
-                size[0] = objBitmap.Width.ToString();
-                size[1] = objBitmap.Height.ToString();
+            try {
+                using (Bitmap objBitmap = new Bitmap(pUrl)) {
+                    size[0] = objBitmap.Width.ToString();
+                    size[1] = objBitmap.Height.ToString();
+                }
+            } catch (ArgumentException) {
+                return new string[0];
             }
 
             return size;
