@@ -9,6 +9,7 @@ namespace Flash {
 
         private const string FILEROOT = "/Data/";
         private const string EMPTYSTATUS = "<result><status>0</status><message>No files selected</message></result>";
+        private static readonly string[] SCRIPT_EXTENSIONS = { ".aspx", ".ashx", ".asmx", ".ascx", ".asax", ".master", ".svc", ".soap", ".rem", ".axd", ".config" };
 
         #region IHttpHandler Members
 
@@ -36,6 +37,8 @@ namespace Flash {
                     DirectoryInfo DI = new DirectoryInfo(physical_dir_path);
                     if (!DI.Exists) DI.Create();
                     string file_name = Path.GetFileName(uploadedFile.FileName.Trim());
+                    if (Array.IndexOf(SCRIPT_EXTENSIONS, Path.GetExtension(file_name).ToLowerInvariant()) >= 0)
+                        throw new HttpException(400, "Invalid file type");
                     string unique_file_name = GetUniqueFileName(physical_dir_path, file_name);
                     uploadedFile.SaveAs(physical_dir_path + unique_file_name);
 
