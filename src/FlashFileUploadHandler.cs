@@ -59,7 +59,8 @@ namespace Flash {
                     str.Append("</result>");
 
                     context.Response.Write(str.ToString());
-                }
+                } else
+                    context.Response.Write(EMPTYSTATUS);
             } else
                 context.Response.Write(EMPTYSTATUS);
 
