@@ -68,11 +68,11 @@ namespace Flash {
             context.Response.End();
         }
 
-        private string[] GetImageSize(string pUrl) {
+        private string[] GetImageSize(string pFilePath) {
             string[] size = new string[2];
 
             try {
-                using (Bitmap objBitmap = new Bitmap(pUrl)) {
+                using (Bitmap objBitmap = new Bitmap(pFilePath)) {
                     size[0] = objBitmap.Width.ToString();
                     size[1] = objBitmap.Height.ToString();
                 }
@@ -94,10 +94,10 @@ namespace Flash {
         }
 
         private string GetUniqueFileName(string pDirPath, string pFileName) {
-            int Hits = pFileName.LastIndexOf(".");
-            if (Hits < 0) Hits = pFileName.Length;
-            string filename = pFileName.Substring(0, Hits);
-            string ext = pFileName.Substring(Hits);
+            int DotIndex = pFileName.LastIndexOf(".");
+            if (DotIndex < 0) DotIndex = pFileName.Length;
+            string filename = pFileName.Substring(0, DotIndex);
+            string ext = pFileName.Substring(DotIndex);
 
             bool Found = true;
             int Count = 0;
